@@ -256,8 +256,9 @@ namespace BlackMarketCrates
         }
 
         /// <summary>
-        /// Builds the override lookup key, for example "Nerves" with degree -1 becomes "Nerves:-1";
-        /// a null name becomes an empty prefix.
+        /// Builds a "defName:degree" key, for example "Nerves" with degree -1 becomes "Nerves:-1";
+        /// a null name becomes an empty prefix. The override table is keyed by bare def names, so
+        /// its lookup does not use this key.
         /// </summary>
         private static string TraitScoreKey(string defName, int degree)
         {
@@ -266,7 +267,7 @@ namespace BlackMarketCrates
 
         private static bool TryGetTraitScoreOverride(string defName, int degree, out int score)
         {
-            return VanillaTraitScoreOverrides.TryGetValue(TraitScoreKey(defName, degree), out score);
+            return VanillaTraitScoreOverrides.TryGetValue(defName ?? string.Empty, out score);
         }
 
         /// <summary>
@@ -970,7 +971,7 @@ namespace BlackMarketCrates
             List<Thing> result = new List<Thing>();
             Faction faction = Faction.OfMechanoids;
             float packMultiplier = PackTypeValueMultiplier("mechs");
-            int budget = DangerPawnBudget(tier, packMultiplier, 1.05f);
+            float budget = DangerPawnBudget(tier, packMultiplier, 1.05f);
 
             foreach (PawnKindDef kind in GeneratePawnKindsByCombatBudget(mechKinds, tier, packMultiplier, budget, MechKindWeight, 20f, 34))
             {
@@ -1032,7 +1033,7 @@ namespace BlackMarketCrates
 
             List<Thing> result = new List<Thing>();
             float packMultiplier = PackTypeValueMultiplier("insects");
-            int budget = DangerPawnBudget(tier, packMultiplier, 1.2f);
+            float budget = DangerPawnBudget(tier, packMultiplier, 1.2f);
             foreach (PawnKindDef kind in GeneratePawnKindsByCombatBudget(insectKinds, tier, packMultiplier, budget, InsectKindWeight, 12f, 45))
             {
                 if (kind == null)
@@ -1070,7 +1071,7 @@ namespace BlackMarketCrates
 
             List<Thing> result = new List<Thing>();
             float packMultiplier = PackTypeValueMultiplier("manhunterAnimals");
-            int budget = DangerPawnBudget(tier, packMultiplier, 0.95f);
+            float budget = DangerPawnBudget(tier, packMultiplier, 0.95f);
             foreach (PawnKindDef kind in GeneratePawnKindsByCombatBudget(animalKinds, tier, packMultiplier, budget, AnimalKindWeight, 10f, 50))
             {
                 if (kind == null)

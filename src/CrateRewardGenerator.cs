@@ -21,14 +21,15 @@ namespace BlackMarketCrates
     public static partial class CrateRewardGenerator
     {
         /// <summary>
-        /// Resolved once through Harmony's AccessTools by member name on Pawn, so later reads or
-        /// calls skip repeated reflection lookups.
+        /// Resolved once through Harmony's AccessTools by member name on the pawn's ideo tracker
+        /// (Pawn_IdeoTracker, which holds the ideo and certainty), so later reads or calls skip
+        /// repeated reflection lookups.
         /// </summary>
-        private static readonly FieldInfo PawnIdeoField = AccessTools.Field(typeof(Pawn), "ideo");
+        private static readonly FieldInfo PawnIdeoField = AccessTools.Field(typeof(Pawn_IdeoTracker), "ideo");
 
-        private static readonly FieldInfo PawnIdeoCertaintyField = AccessTools.Field(typeof(Pawn), "certainty");
+        private static readonly FieldInfo PawnIdeoCertaintyField = AccessTools.Field(typeof(Pawn_IdeoTracker), "certainty");
 
-        private static readonly MethodInfo PawnIdeoRecacheMethod = AccessTools.Method(typeof(Pawn), "RecacheIdeo", null, null);
+        private static readonly MethodInfo PawnIdeoRecacheMethod = AccessTools.Method(typeof(Pawn_IdeoTracker), "RecacheIdeo", null, null);
 
         /// <summary>
         /// Fixed integer scores keyed by exact trait defName strings; the sign carries direction,

@@ -1,6 +1,7 @@
 // Stand-in for the game engine's UnityEngine API: only the math, rectangles and immediate-mode GUI
 // state that the mod calls. The GUI records which control has focus so text fields can commit.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -10,6 +11,7 @@ namespace UnityEngine
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
+        public static int Min(params int[] values) => values.Min();
         public static float Abs(float f) => Math.Abs(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);

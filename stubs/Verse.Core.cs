@@ -80,6 +80,8 @@ namespace Verse
     {
         public static bool NullOrEmpty<T>(this IEnumerable<T> list) => list == null || !list.Any();
 
+        public static IEnumerable<T> InRandomOrder<T>(this IEnumerable<T> source) => source.OrderBy(item => Rand.Value).ToList();
+
         public static T RandomElement<T>(this IEnumerable<T> source)
         {
             List<T> list = source.ToList();

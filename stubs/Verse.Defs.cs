@@ -55,6 +55,7 @@ namespace Verse
         public bool Insect => fleshType?.defName == "Insectoid";
         public bool Animal => !Humanlike && !IsMechanoid && intelligence == Intelligence.Animal;
         public bool IsFlesh => !IsMechanoid;
+        public bool IsAnomalyEntity => fleshType?.defName == "EntityFlesh";
         public FleshTypeDef FleshType => fleshType;
     }
 
