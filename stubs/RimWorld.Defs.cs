@@ -156,7 +156,7 @@ namespace RimWorld
         }
     }
 
-    [DefOf] public static class ThingDefOf { public static ThingDef Silver; public static ThingDef Fire; public static ThingDef ActiveDropPod; public static ThingDef Human; public static ThingDef MinifiedThing; public static ThingDef Wood; }
+    [DefOf] public static class ThingDefOf { public static ThingDef Silver; public static ThingDef Fire; public static ThingDef ActiveDropPod; public static ThingDef Human; public static ThingDef MinifiedThing; }
     [DefOf] public static class DamageDefOf { public static DamageDef Bomb; public static DamageDef Flame; }
     [DefOf] public static class FactionDefOf { public static FactionDef PlayerColony; public static FactionDef Pirate; public static FactionDef PirateWaster; public static FactionDef Mechanoid; public static FactionDef Insect; public static FactionDef Entities; }
     [DefOf] public static class FleshTypeDefOf { public static FleshTypeDef Insectoid; public static FleshTypeDef Mechanoid; }

@@ -192,6 +192,16 @@ namespace Verse
             {
                 Type itemType = type.GetGenericArguments()[0];
                 System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(type);
+                if (itemType == typeof(StatModifier))
+                {
+                    foreach (XElement statNode in node.Elements())
+                    {
+                        StatModifier modifier = new StatModifier { value = (float)Scribe.ParseValue(statNode.Value, typeof(float)) };
+                        pendingDefRefs.Add((modifier, typeof(StatModifier).GetField("stat"), statNode.Name.LocalName));
+                        list.Add(modifier);
+                    }
+                    return list;
+                }
                 foreach (XElement li in node.Elements("li"))
                 {
                     if (typeof(Def).IsAssignableFrom(itemType))
