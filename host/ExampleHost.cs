@@ -90,10 +90,6 @@ namespace BlackMarketCrates.Host
             for (int i = 0; i < count; i++)
             {
                 Find.TickManager.DoSingleTick();
-                foreach (Pawn pawn in Map.mapPawns.AllPawnsSpawned)
-                {
-                    pawn.jobs?.JobTrackerTick();
-                }
             }
         }
 

@@ -273,12 +273,14 @@ namespace BlackMarketCrates
         /// </summary>
         private static bool TryParseMultiplier(string value, out float parsed)
         {
-            if (float.TryParse(value, out parsed))
+            // Group separators are not accepted, so "1,5" is not read as 15 where the comma groups
+            // thousands.
+            if (float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out parsed))
             {
                 return true;
             }
 
-            return float.TryParse(value?.Replace(',', '.'), out parsed);
+            return float.TryParse(value?.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out parsed);
         }
 
         private void DrawRecruitRaceSettings(Listing_Standard listing)

@@ -100,8 +100,8 @@ namespace Verse
             Scribe_Values.Look(ref ageYears, "age");
             Scribe_Deep.Look(ref story, "story");
             Scribe_Deep.Look(ref skills, "skills");
-            Scribe_Deep.Look(ref health, "health");
-            Scribe_Deep.Look(ref ideo, "ideo");
+            Scribe_Deep.Look(ref health, "health", this);
+            Scribe_Deep.Look(ref ideo, "ideo", this);
             Scribe_Deep.Look(ref mindState, "mindState");
             Scribe_Deep.Look(ref training, "training");
             if (Scribe.mode == LoadSaveMode.LoadingVars)

@@ -392,7 +392,7 @@ namespace Verse
             if (Matches(label))
             {
                 InputUsed = true;
-                checkOn = InputValue == null ? !checkOn : InputValue == "on" || InputValue == "true";
+                checkOn = InputValue == "on" || InputValue == "true" || (InputValue != "off" && InputValue != "false" && !checkOn);
             }
             Shown.Add("[" + (checkOn ? "x" : " ") + "] " + label);
         }
