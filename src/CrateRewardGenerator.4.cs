@@ -255,16 +255,6 @@ namespace BlackMarketCrates
             return Mathf.RoundToInt(score);
         }
 
-        /// <summary>
-        /// Builds a "defName:degree" key, for example "Nerves" with degree -1 becomes "Nerves:-1";
-        /// a null name becomes an empty prefix. The override table is keyed by bare def names, so
-        /// its lookup does not use this key.
-        /// </summary>
-        private static string TraitScoreKey(string defName, int degree)
-        {
-            return (defName ?? string.Empty) + ":" + degree;
-        }
-
         private static bool TryGetTraitScoreOverride(string defName, int degree, out int score)
         {
             return VanillaTraitScoreOverrides.TryGetValue(defName ?? string.Empty, out score);

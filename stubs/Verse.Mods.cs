@@ -100,7 +100,7 @@ namespace Verse
         public static string SettingsFolder = "Config";
 
         public static T GetMod<T>() where T : Mod => ModHandles.OfType<T>().FirstOrDefault();
-        private static readonly List<(object target, FieldInfo field, string defName)> pendingDefRefs = new List<(object, FieldInfo, string)>();
+        private static readonly List<(Type defType, string defName, Action<Def> assign)> pendingDefRefs = new List<(Type, string, Action<Def>)>();
 
         /// <summary>Loads the given content folders (the game's data first), then starts the mods as the game does.</summary>
         public static void LoadAll(params string[] rootDirs)
@@ -127,16 +127,9 @@ namespace Verse
                     }
                 }
             }
-            foreach ((object target, FieldInfo field, string defName) in pendingDefRefs)
+            foreach ((Type defType, string defName, Action<Def> assign) in pendingDefRefs)
             {
-                if (target is ListSlot slot)
-                {
-                    slot.Resolve(defName);
-                }
-                else
-                {
-                    field.SetValue(target, GenDefDatabase.GetDef(field.FieldType, defName));
-                }
+                assign(GenDefDatabase.GetDef(defType, defName));
             }
             pendingDefRefs.Clear();
             DefOfHelper.RebindAllDefOfs(GenTypes.AllTypes);
@@ -172,7 +165,7 @@ namespace Verse
                 }
                 if (typeof(Def).IsAssignableFrom(field.FieldType))
                 {
-                    pendingDefRefs.Add((result, field, child.Value));
+                    pendingDefRefs.Add((field.FieldType, child.Value, def => field.SetValue(result, def)));
                 }
                 else
                 {
@@ -197,7 +190,7 @@ namespace Verse
                     foreach (XElement statNode in node.Elements())
                     {
                         StatModifier modifier = new StatModifier { value = (float)Scribe.ParseValue(statNode.Value, typeof(float)) };
-                        pendingDefRefs.Add((modifier, typeof(StatModifier).GetField("stat"), statNode.Name.LocalName));
+                        pendingDefRefs.Add((typeof(StatDef), statNode.Name.LocalName, def => modifier.stat = (StatDef)def));
                         list.Add(modifier);
                     }
                     return list;
@@ -207,8 +200,7 @@ namespace Verse
                     if (typeof(Def).IsAssignableFrom(itemType))
                     {
                         int index = list.Add(null);
-                        pendingDefRefs.Add((new ListSlot(list, index), ListSlot.ValueField, li.Value));
-                        ListSlot.Types[(list, index)] = itemType;
+                        pendingDefRefs.Add((itemType, li.Value, def => list[index] = def));
                     }
                     else
                     {
@@ -228,29 +220,12 @@ namespace Verse
             return FromXml(node, type);
         }
 
-        /// <summary>A def reference inside a list, filled in once every def is loaded.</summary>
-        private class ListSlot
-        {
-            public static readonly Dictionary<(System.Collections.IList, int), Type> Types = new Dictionary<(System.Collections.IList, int), Type>();
-            public static readonly FieldInfo ValueField = null;
-            private readonly System.Collections.IList list;
-            private readonly int index;
-
-            public ListSlot(System.Collections.IList list, int index)
-            {
-                this.list = list;
-                this.index = index;
-            }
-
-            public void Resolve(string defName) => list[index] = GenDefDatabase.GetDef(Types[(list, index)], defName);
-        }
-
-        public static string SettingsFile(Mod mod, Type settingsType) => Path.Combine(SettingsFolder, "Mod_" + mod.Content.PackageId + "_" + mod.GetType().Name + ".xml");
+        public static string SettingsFile(Mod mod) => Path.Combine(SettingsFolder, "Mod_" + mod.Content.PackageId + "_" + mod.GetType().Name + ".xml");
 
         public static T ReadModSettings<T>(Mod mod) where T : ModSettings, new()
         {
             T settings = new T { Mod = mod };
-            string path = SettingsFile(mod, typeof(T));
+            string path = SettingsFile(mod);
             if (File.Exists(path))
             {
                 Scribe.LoadFromFile(settings, path);
@@ -261,7 +236,7 @@ namespace Verse
         public static void WriteModSettings(ModSettings settings)
         {
             Directory.CreateDirectory(SettingsFolder);
-            Scribe.SaveToFile(settings, "SettingsBlock", SettingsFile(settings.Mod, settings.GetType()));
+            Scribe.SaveToFile(settings, "SettingsBlock", SettingsFile(settings.Mod));
         }
     }
 }

@@ -362,6 +362,8 @@ namespace Verse
             InputLabel = null;
         }
 
+        internal static string Context => context;
+
         internal static void SetContext(string label)
         {
             context = label;
@@ -480,9 +482,7 @@ namespace Verse
         public float Slider(float val, float min, float max)
         {
             GetRect(22f);
-            return Widgets.Slider(lastContext(), val, min, max);
+            return Widgets.Slider(Widgets.Context, val, min, max);
         }
-
-        private static string lastContext() => Widgets.Shown.LastOrDefault(line => line.StartsWith("  "))?.Trim() ?? "";
     }
 }

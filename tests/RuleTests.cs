@@ -91,7 +91,7 @@ namespace BlackMarketCrates.Tests
             host.Run("trade accept");
             Assert.True(rifle.Destroyed);
             host.Tick(120);
-            Assert.Equal(2000 + 240, TradeUtility.AllSilverOnMap(host.Map).Sum(thing => thing.stackCount) + host.Map.listerThings.ThingsOfDef(ThingDefOf.Silver).Where(thing => thing.IsForbidden(Faction.OfPlayer)).Sum(thing => thing.stackCount));
+            Assert.Equal(2000 + 240, host.Map.listerThings.ThingsOfDef(ThingDefOf.Silver).Sum(thing => thing.stackCount));
         }
 
         [Fact]
