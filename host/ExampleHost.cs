@@ -18,6 +18,13 @@ namespace BlackMarketCrates.Host
         public Dialog_ModSettings SettingsPage;
         public readonly List<string> Output = new List<string>();
         private static bool loaded;
+        private static ExampleHost current;
+
+        static ExampleHost()
+        {
+            Messages.Received += (text, def) => current.Output.Add("Message: " + text);
+            Find.WindowStack.Opened += window => current.Output.Add("Window: " + window.GetType().Name);
+        }
 
         public static string Root => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
 
@@ -35,7 +42,7 @@ namespace BlackMarketCrates.Host
 
         public ExampleHost()
         {
-            Messages.Received += (text, def) => Output.Add("Message: " + text);
+            current = this;
             NewGame();
         }
 
@@ -43,8 +50,7 @@ namespace BlackMarketCrates.Host
         {
             Current.Game = new Game();
             Find.WindowStack.Windows.Clear();
-            Find.LetterStack.Received += letter => Output.Add("Letter: " + letter.Label);
-            Find.WindowStack.Opened += window => Output.Add("Window: " + window.Describe());
+            ListenForLetters();
             foreach (FactionDef def in DefDatabase<FactionDef>.AllDefs)
             {
                 Find.FactionManager.Add(new Faction { def = def, name = def.LabelCap });
@@ -69,6 +75,8 @@ namespace BlackMarketCrates.Host
             Find.Selector.selected.Clear();
             Find.Selector.selected.Add(Map.mapPawns.FreeColonistsSpawned.First());
         }
+
+        private void ListenForLetters() => Find.LetterStack.Received += letter => Output.Add("Letter: " + letter.Label);
 
         public void SetSilver(int amount)
         {
@@ -192,6 +200,7 @@ namespace BlackMarketCrates.Host
                 case "load":
                     Current.Game = new Game();
                     Scribe.LoadFromFile(Current.Game, arg);
+                    ListenForLetters();
                     Map = Find.Maps.First();
                     Console = Map.AllThings.OfType<Building_CommsConsole>().First();
                     break;

@@ -133,6 +133,10 @@ namespace RimWorld
             foreach (Thing thing in things)
             {
                 ActiveDropPod pod = (ActiveDropPod)ThingMaker.MakeThing(ThingDefOf.ActiveDropPod);
+                if (thing.Spawned)
+                {
+                    thing.DeSpawn();
+                }
                 pod.innerContainer.Add(thing);
                 pod.openDelay = openDelay;
                 pod.forbid = forbid;
