@@ -50,6 +50,7 @@ namespace BlackMarketCrates.Host
         {
             Current.Game = new Game();
             Find.WindowStack.Windows.Clear();
+            Messages.Sent.Clear();
             ListenForLetters();
             foreach (FactionDef def in DefDatabase<FactionDef>.AllDefs)
             {
@@ -165,6 +166,9 @@ namespace BlackMarketCrates.Host
                         Print(thing.LabelCapNoCount + " x" + thing.stackCount + " faction=" + (thing.Faction?.Name ?? "none") + " at " + thing.Position
                             + (thing.IsForbidden(Faction.OfPlayer) ? " forbidden" : "") + (thing.IsBurning() ? " burning" : "") + (pawn?.MentalStateDef != null ? " " + pawn.MentalStateDef.defName : ""));
                     }
+                    break;
+                case "unforbid":
+                    Map.AllThings.ToList().ForEach(thing => thing.SetForbidden(false));
                     break;
                 case "letters":
                     List<Letter> letters = Find.LetterStack.LettersListForReading;

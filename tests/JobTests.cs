@@ -46,8 +46,9 @@ namespace BlackMarketCrates.Tests
         {
             host.Run("settings");
             host.Run("set Show developer options");
-            host.Run("set BMC_Multiplier_materials 7");
             host.Run("set BMC_Multiplier_junk 1,5");
+            host.Run("set BMC_Multiplier_materials 7");
+            host.Run("set BMC_Multiplier_junk abc");
             host.Run("set Price multiplier 2");
             host.Run("close");
             Assert.Equal(5f, BlackMarketCratesMod.Settings.ValueMultiplierFor("materials"));
@@ -100,10 +101,10 @@ namespace BlackMarketCrates.Tests
         [Fact]
         public void BuyCratesListsTiersAndFivePackPrices()
         {
-            BlackMarketCratesMod.Settings.priceMultiplier = 1.2f;
+            BlackMarketCratesMod.Settings.priceMultiplier = 1.1f;
             Dialog_NodeTree dialog = OpenBuyCrates();
-            Assert.Equal("Cheap crate (300 silver)", dialog.curNode.options[0].text);
-            Assert.Equal("Five Cheap crates (1400 silver)", dialog.curNode.options[4].text);
+            Assert.Equal("Cheap crate (275 silver)", dialog.curNode.options[0].text);
+            Assert.Equal("Five Cheap crates (1300 silver)", dialog.curNode.options[4].text);
             Assert.Equal(10, dialog.curNode.options.Count);
         }
 
@@ -161,6 +162,87 @@ namespace BlackMarketCrates.Tests
             Assert.Equal("Android", recruit.def.defName);
             Assert.Equal(Faction.OfPlayer, recruit.Faction);
             Assert.Contains(recruit.ideo.Ideo, Find.IdeoManager.IdeosListForReading);
+        }
+
+        [Fact]
+        public void DangerCratesArriveHostileOrManhunting()
+        {
+            foreach (string id in new[] { "mechs", "insects", "manhunterAnimals" })
+            {
+                WeightOnly(id);
+                BlackMarketCratesMod.Settings.dangerChanceMultiplier = 5f;
+                BlackMarketCratesGameComponent.Deliver(host.Map, CrateTierUtility.Premium, tryPirateTrace: false);
+            }
+            host.Tick(120);
+            var arrivals = host.Map.mapPawns.AllPawnsSpawned.Where(pawn => pawn.Faction != Faction.OfPlayer).ToList();
+            Assert.Contains(arrivals, pawn => pawn.Faction?.def == FactionDefOf.Mechanoid);
+            Assert.Contains(arrivals, pawn => pawn.Faction?.def == FactionDefOf.Insect);
+            Assert.Contains(arrivals, pawn => pawn.Faction == null);
+            Assert.All(arrivals, pawn => Assert.True(pawn.Faction?.HostileTo(Faction.OfPlayer) ?? pawn.MentalStateDef == MentalStateDefOf.ManhunterPermanent));
+        }
+
+        internal static Thing DeliverWarhead(ExampleHost host)
+        {
+            WeightOnly("explosives");
+            BlackMarketCratesMod.Settings.dangerChanceMultiplier = 1f;
+            ThingDef warheadDef = DefDatabase<ThingDef>.GetNamed("Shell_AntigrainWarhead");
+            while (true)
+            {
+                BlackMarketCratesGameComponent.Deliver(host.Map, CrateTierUtility.Cheap, tryPirateTrace: false);
+                host.Tick(120);
+                Thing warhead = host.Map.listerThings.ThingsOfDef(warheadDef).FirstOrDefault();
+                if (warhead != null)
+                {
+                    return warhead;
+                }
+            }
+        }
+
+        [Fact]
+        public void BurningWarheadWarnsAndDetonatesWhenDestroyed()
+        {
+            Thing warhead = DeliverWarhead(host);
+            Assert.True(warhead.Position.GetFirstThing<Fire>(host.Map) != null);
+            host.Tick(159);
+            Assert.DoesNotContain(Find.LetterStack.LettersListForReading, letter => letter.Label == "Burning warhead");
+            host.Tick(1);
+            Assert.Contains(Find.LetterStack.LettersListForReading, letter => letter.Label == "Burning warhead");
+            Pawn bystander = host.Map.mapPawns.FreeColonistsSpawned.First();
+            bystander.Position = warhead.Position;
+            warhead.Destroy();
+            host.Tick(1);
+            Assert.Contains("BMC_AntimatterBombDetonated".Translate().ToString(), Messages.Sent);
+            Assert.True(bystander.Dead);
+        }
+
+        [Fact]
+        public void PirateTraceWarnsNamingTheFactionAndRaidersArrive()
+        {
+            BlackMarketCratesMod.Settings.dangerChanceMultiplier = 10f;
+            Current.Game.GetComponent<BlackMarketCratesGameComponent>().TryQueuePirateTraceRaid(host.Map, CrateTierUtility.Legendary);
+            Faction raiders = Find.FactionManager.AllFactions.Single(faction => Messages.Sent.Last().Contains(faction.Name));
+            Assert.True(raiders.HostileTo(Faction.OfPlayer));
+            host.Tick(5 * 60000 + 30000);
+            Assert.Contains(host.Map.mapPawns.AllPawnsSpawned, pawn => pawn.Faction == raiders);
+            Assert.Contains(Find.LetterStack.LettersListForReading, letter => letter.Label == "Traced raid");
+        }
+
+        [Fact]
+        public void StolenGoodsCrateBringsADemandThatCanBePaid()
+        {
+            WeightOnly("stolenGoods");
+            BlackMarketCratesMod.Settings.dangerChanceMultiplier = 2f;
+            BlackMarketCratesGameComponent.Deliver(host.Map, CrateTierUtility.Legendary, tryPirateTrace: false);
+            host.Tick(4 * 60000 + 20000);
+            var letter = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_StolenGoodsRecovery>().Single();
+            letter.OpenLetter();
+            host.Run("pick 3");
+            Assert.Contains(letter, Find.LetterStack.LettersListForReading);
+            host.Run("unforbid");
+            letter.OpenLetter();
+            host.Run("pick 1");
+            Assert.DoesNotContain(letter, Find.LetterStack.LettersListForReading);
+            Assert.All(letter.stolenGoods, record => Assert.Empty(host.Map.listerThings.ThingsOfDef(record.def)));
         }
 
         [Fact]

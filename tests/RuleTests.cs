@@ -104,5 +104,46 @@ namespace BlackMarketCrates.Tests
             }
             Assert.DoesNotContain(Messages.Sent, text => text.Contains("traced your black-market purchase"));
         }
+
+        [Fact]
+        public void WarheadIsDefusedWhenItsFireIsOut()
+        {
+            Thing warhead = JobTests.DeliverWarhead(host);
+            warhead.Position.GetFirstThing<Fire>(host.Map).Destroy();
+            host.Tick(1);
+            Assert.Contains("BMC_AntimatterBombDefused".Translate().ToString(), Messages.Sent);
+            warhead.Destroy();
+            host.Tick(1);
+            Assert.DoesNotContain("BMC_AntimatterBombDetonated".Translate().ToString(), Messages.Sent);
+        }
+
+        [Fact]
+        public void ValueVerdictBandsStartAtTheirLowerBound()
+        {
+            var verdict = typeof(BlackMarketCratesGameComponent).GetMethod("CrateValueVerdictKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var cases = new[] { (449f, 1000, "Disaster"), (450f, 1000, "Loss"), (850f, 1000, "Even"), (1250f, 1000, "Profit"), (2000f, 1000, "Jackpot"), (100f, 0, "Unknown") };
+            Assert.All(cases, c => Assert.Equal("BMC_ValueVerdict" + c.Item3, verdict.Invoke(null, new object[] { c.Item1, c.Item2 })));
+        }
+
+        [Fact]
+        public void RewardChoiceFallsBackToEveryDefaultWhenNothingIsWeighted()
+        {
+            BlackMarketCratesMod.Settings.RewardWeights.ForEach(weight => weight.weight = 0f);
+            var ids = Enumerable.Range(0, 40).Select(_ => { CrateRewardGenerator.Generate(CrateTierUtility.Cheap, host.Map, host.Map.Center, out string label, out string id); return id; }).Distinct().ToList();
+            Assert.True(ids.Count > 5);
+            Assert.Contains(ids, id => id == "mechs" || id == "insects" || id == "explosives" || id.StartsWith("manhunter"));
+        }
+
+        [Fact]
+        public void FenceTradeWithoutAnyoneToTalkIsRejected()
+        {
+            Find.Selector.selected.Clear();
+            host.Map.mapPawns.FreeColonistsSpawned.ForEach(pawn => pawn.Destroy());
+            BlackMarketDialogUtility.Open(host.Console);
+            host.Run("pick 2");
+            host.Run("pick 1");
+            Assert.Contains("BMC_NoFenceNegotiator".Translate().ToString(), Messages.Sent);
+            Assert.IsNotType<Dialog_Trade>(Find.WindowStack.Top);
+        }
     }
 }
