@@ -43,7 +43,7 @@ namespace BlackMarketCrates
             List<ThingDef> races = AllSelectableRaces();
             List<ThingDef> selected = races.Where(race => BlackMarketCratesMod.Settings.selectedRecruitRaceDefNames.Contains(race.defName)).ToList();
             ThingDef chosen = (selected.Any() ? selected : races).RandomElementWithFallback();
-            PawnKindDef kind = DefDatabase<PawnKindDef>.AllDefs.Where(kindDef => kindDef.race == chosen).RandomElementWithFallback() ?? PawnKindDefOf.Colonist;
+            PawnKindDef kind = DefDatabase<PawnKindDef>.AllDefs.Where(kindDef => kindDef.race == chosen && !(kindDef is CreepJoinerFormKindDef)).RandomElementWithFallback() ?? PawnKindDefOf.Colonist;
             return PawnGenerator.GeneratePawn(kind, Faction.OfPlayer);
         }
 

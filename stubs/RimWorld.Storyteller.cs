@@ -1,6 +1,6 @@
 // Stand-in for the game's storyteller: threat points from the colony's wealth, the incident queue
 // that fires queued incidents when their tick comes, and a raid worker that brings a faction's
-// raiders in at the map edge with the incident's letter.
+// raiders in at the map edge with the incident's letter, and a worker that brings a creep joiner.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -70,6 +70,24 @@ namespace RimWorld
             }
             string text = (parms.customLetterText ?? def.label) + "\n\n" + string.Join("\n", lord.ownedPawns.Select(pawn => pawn.LabelCap));
             Find.LetterStack.ReceiveLetter(parms.customLetterLabel ?? def.label, text, parms.customLetterDef ?? LetterDefOf.ThreatBig, new LookTargets(lord.ownedPawns[0]));
+            return true;
+        }
+    }
+
+    /// <summary>A stranger of a creep-joiner form, without a faction, walks in at a map edge.</summary>
+    public class IncidentWorker_CreepJoinerJoin : IncidentWorker
+    {
+        protected override bool TryExecuteWorker(IncidentParms parms)
+        {
+            Map map = parms.target;
+            PawnKindDef form = DefDatabase<PawnKindDef>.AllDefs.OfType<CreepJoinerFormKindDef>().RandomElementWithFallback();
+            if (map == null || form == null || !CellFinder.TryFindRandomEdgeCellWith(cell => cell.Standable(map), map, 0f, out IntVec3 edge))
+            {
+                return false;
+            }
+            Pawn joiner = PawnGenerator.GeneratePawn(form);
+            joiner.creepjoiner = new Pawn_CreepJoinerTracker();
+            GenSpawn.Spawn(joiner, edge, map);
             return true;
         }
     }

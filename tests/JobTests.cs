@@ -48,10 +48,12 @@ namespace BlackMarketCrates.Tests
             host.Run("set Show developer options");
             host.Run("set BMC_Multiplier_junk 1,5");
             host.Run("set BMC_Multiplier_materials 7");
+            host.Run("set BMC_Multiplier_medical 0.01");
             host.Run("set BMC_Multiplier_junk abc");
             host.Run("set Price multiplier 2");
             host.Run("close");
             Assert.Equal(5f, BlackMarketCratesMod.Settings.ValueMultiplierFor("materials"));
+            Assert.Equal(1f, BlackMarketCratesMod.Settings.ValueMultiplierFor("medical"));
             Assert.Equal(1.5f, BlackMarketCratesMod.Settings.ValueMultiplierFor("junk"));
             Assert.Equal(2f, BlackMarketCratesMod.Settings.priceMultiplier);
             Assert.Contains("<priceMultiplier>2</priceMultiplier>", File.ReadAllText(Directory.GetFiles(SettingsFolder).Single()));
