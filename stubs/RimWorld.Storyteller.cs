@@ -1,6 +1,6 @@
 // Stand-in for the game's storyteller: threat points from the colony's wealth, the incident queue
-// that fires queued incidents when their tick comes, and a raid worker that brings a faction's
-// raiders in at the map edge with the incident's letter, and a worker that brings a creep joiner.
+// that fires queued incidents when their tick comes, a raid worker that brings a faction's raiders
+// in at the map edge with the incident's letter, and a worker that brings a creep joiner.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -95,14 +95,18 @@ namespace BlackMarketCrates.Tests
         }
 
         [Fact]
-        public void DangerMultiplierZeroSwitchesOffTraceRaids()
+        public void DangerMultiplierZeroSwitchesOffTraceRaidsAndDemands()
         {
             BlackMarketCratesMod.Settings.dangerChanceMultiplier = 0f;
+            var component = Current.Game.GetComponent<BlackMarketCratesGameComponent>();
             for (int i = 0; i < 20; i++)
             {
-                Current.Game.GetComponent<BlackMarketCratesGameComponent>().TryQueuePirateTraceRaid(host.Map, CrateTierUtility.Legendary);
+                component.TryQueuePirateTraceRaid(host.Map, CrateTierUtility.Legendary);
+                component.QueueStolenGoodsRetaliation(host.Map, CrateTierUtility.Legendary, new List<Thing> { ThingMaker.MakeThing(ThingDefOf.Silver) });
             }
             Assert.DoesNotContain(Messages.Sent, text => text.Contains("traced your black-market purchase"));
+            host.Tick(5 * 60000);
+            Assert.Empty(Find.LetterStack.LettersListForReading);
         }
 
         [Fact]
