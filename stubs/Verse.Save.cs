@@ -130,10 +130,7 @@ namespace Verse
         internal static T SaveDeep<T>(XElement node, T value) where T : IExposable
         {
             node.SetAttributeValue("Class", value.GetType().FullName);
-            XElement parent = curNode;
-            curNode = node;
-            value.ExposeData();
-            curNode = parent;
+            Expose(value, node);
             return value;
         }
 
