@@ -188,16 +188,15 @@ namespace BlackMarketCrates.Tests
             WeightOnly("explosives");
             BlackMarketCratesMod.Settings.dangerChanceMultiplier = 1f;
             ThingDef warheadDef = DefDatabase<ThingDef>.GetNamed("Shell_AntigrainWarhead");
-            while (true)
+            Thing warhead = null;
+            for (int i = 0; i < 60 && warhead == null; i++)
             {
                 BlackMarketCratesGameComponent.Deliver(host.Map, CrateTierUtility.Cheap, tryPirateTrace: false);
                 host.Tick(120);
-                Thing warhead = host.Map.listerThings.ThingsOfDef(warheadDef).FirstOrDefault();
-                if (warhead != null)
-                {
-                    return warhead;
-                }
+                warhead = host.Map.listerThings.ThingsOfDef(warheadDef).FirstOrDefault();
             }
+            Assert.NotNull(warhead);
+            return warhead;
         }
 
         [Fact]
