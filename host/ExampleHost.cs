@@ -270,7 +270,7 @@ namespace BlackMarketCrates.Host
             Tradeable row = trade.tradeables.FirstOrDefault(candidate => candidate.colonyOwned == (parts[1] == "sell") && candidate.thing.LabelCapNoCount.StartsWith(label, StringComparison.OrdinalIgnoreCase));
             if (row != null)
             {
-                row.countToTransfer = parts[1] == "sell" ? count : -count;
+                row.countToTransfer = (parts[1] == "sell" ? 1 : -1) * Math.Min(count, row.thing.stackCount);
             }
         }
     }

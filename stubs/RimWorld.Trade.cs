@@ -145,7 +145,7 @@ namespace RimWorld
         }
     }
 
-    /// <summary>One row of the trade window: a thing and the count the player chose (positive sells, negative buys).</summary>
+    /// <summary>One row of the trade window (silver is the currency, never a row): a thing and the count the player chose (positive sells, negative buys).</summary>
     public class Tradeable
     {
         public Thing thing;
@@ -167,7 +167,7 @@ namespace RimWorld
             this.trader = trader;
             tradeables = trader.ColonyThingsWillingToBuy(playerNegotiator).Select(thing => new Tradeable { thing = thing, colonyOwned = true })
                 .Concat(trader.Goods.Select(thing => new Tradeable { thing = thing }))
-                .ToList();
+                .Where(row => row.thing.def != ThingDefOf.Silver).ToList();
         }
 
         public int SilverBalance => Mathf.RoundToInt(tradeables.Sum(row => row.countToTransfer * row.UnitPrice));
