@@ -443,14 +443,14 @@ public static class BlackMarketDialogUtility
     }
 
     /// <summary>
-    /// Uses the selected pawn as negotiator if it is on the console's map. Otherwise it picks a
-    /// random free colonist on that map who is not downed and can talk. If no such pawn exists, it
-    /// shows a rejection message and opens no trade.
+    /// Uses the selected pawn as negotiator if it is a free colonist on the console's map who is
+    /// not downed and can talk. Otherwise it picks a random such colonist on that map. If no such
+    /// pawn exists, it shows a rejection message and opens no trade.
     /// </summary>
     private static void OpenFenceTrade(Building_CommsConsole console)
     {
         Pawn pawn = Find.Selector?.SingleSelectedThing as Pawn;
-        if (pawn == null || pawn.Map != console.Map)
+        if (pawn == null || pawn.Map != console.Map || !console.Map.mapPawns.FreeColonistsSpawned.Contains(pawn) || pawn.Downed || !pawn.health.capacities.CapableOf(PawnCapacityDefOf.Talking))
         {
             pawn = console.Map.mapPawns.FreeColonistsSpawned.Where(delegate(Pawn candidate)
             {

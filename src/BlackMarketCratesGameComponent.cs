@@ -927,6 +927,13 @@ namespace BlackMarketCrates
                     continue;
                 }
 
+                // A warhead whose map has left Find.Maps was discarded with it, so nothing explodes.
+                if (!Find.Maps.Contains(tracker.map))
+                {
+                    bombTrackers.RemoveAt(i);
+                    continue;
+                }
+
                 // Check if explosion triggered or expired
                 bool fireStillBurning = thing.Map != null && thing.Position.GetFirstThing<Fire>(thing.Map) != null;
                 if (thing.Destroyed)

@@ -591,9 +591,11 @@ public static partial class CrateRewardGenerator
     }
 
     /// <summary>
-    /// Generates a player-faction colonist, kills it, and spawns the corpse on a standable cell
-    /// within 8 of the map centre, falling back to the centre itself. The tracker is created with
-    /// the pawn and the corpse and then linked back to the corpse when it is an UnnaturalCorpse.
+    /// Generates a player-faction colonist, kills it, makes an unnatural corpse of it and spawns
+    /// that on a standable cell within 8 of the map centre, falling back to the centre itself. The
+    /// tracker is created with the pawn and the corpse and then linked back to the corpse when it
+    /// is an UnnaturalCorpse. Like the incident path, the corpse is despawned before it is
+    /// returned, so it can go into the crate.
     /// </summary>
     private static Thing TryGenerateUnnaturalCorpseDirect(Map map)
     {
@@ -614,10 +616,11 @@ public static partial class CrateRewardGenerator
             dropCell = map.Center;
         }
 
-        // Killing the pawn is what produces pawn.Corpse; if no corpse results, null is returned
-        // and the caller falls back to items.
+        // Killing the pawn is what produces pawn.Corpse, a plain one, which is then turned into an
+        // unnatural corpse; if no corpse results, null is returned and the caller falls back to
+        // items.
         pawn.Kill(null);
-        Thing corpse = pawn.Corpse;
+        Thing corpse = pawn.Corpse == null ? null : AnomalyUtility.MakeUnnaturalCorpse(pawn);
         if (corpse == null)
         {
             return null;
@@ -630,6 +633,7 @@ public static partial class CrateRewardGenerator
             unnaturalCorpse.LinkToTracker(tracker);
         }
 
+        corpse.DeSpawn();
         return corpse;
     }
 
@@ -708,7 +712,7 @@ public static partial class CrateRewardGenerator
             }
 
             things.Add(thing);
-            totalValue += Mathf.RoundToInt(thing.MarketValue);
+            totalValue += Mathf.RoundToInt(thing.MarketValue * thing.stackCount);
         }
 
         return things;

@@ -616,15 +616,15 @@ namespace BlackMarketCrates
         }
 
         /// <summary>
-        /// Matches by substring, so any stat containing "Pain", PainShockThreshold included, has
-        /// its direction flipped.
+        /// Matches by substring, so any stat containing "Pain" has its direction flipped, except
+        /// PainShockThreshold, where a higher threshold is better.
         /// </summary>
         private static bool IsLowerBetterStat(string statName)
         {
             return statName.Contains("AimingDelayFactor")
                 || statName.Contains("MentalBreakThreshold")
                 || statName.Contains("IncomingDamageFactor")
-                || statName.Contains("Pain")
+                || (statName.Contains("Pain") && !statName.Contains("PainShockThreshold"))
                 || statName.Contains("HungerRate")
                 || statName.Contains("CertaintyLossFactor")
                 || statName.Contains("PawnTrapSpringChance");

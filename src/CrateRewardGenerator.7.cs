@@ -49,9 +49,9 @@ public static partial class CrateRewardGenerator
 
     /// <summary>
     /// Checks run in a fixed order and the first match wins: dye, then common bulk, then spacer
-    /// components, then other valuables. The substring tests are case-insensitive, so Plasteel
-    /// already matches "Steel" in IsCommonBulkMaterial and returns 8 before the 2.5 check is
-    /// reached. ComponentIndustrial skips the ComponentSpacer test and lands on 2.5. Anything
+    /// components, then other valuables. The substring tests are case-insensitive, but
+    /// IsCommonBulkMaterial leaves Plasteel out of its "Steel" match, so Plasteel reaches the 2.5
+    /// check. ComponentIndustrial skips the ComponentSpacer test and lands on 2.5. Anything
     /// unmatched scores 1.
     /// </summary>
     private static float MaterialSingleStackWeight(ThingDef def, CrateTier tier)
@@ -527,8 +527,8 @@ public static partial class CrateRewardGenerator
 
     /// <summary>
     /// Bulk materials get the heaviest single-stack weight (8). Matching is by substring, so any
-    /// defName containing one of these words qualifies, as does a def in one of the listed soft or
-    /// stone categories.
+    /// defName containing one of these words qualifies (Plasteel, a valuable, aside), as does a
+    /// def in one of the listed soft or stone categories.
     /// </summary>
     private static bool IsCommonBulkMaterial(ThingDef def)
     {
@@ -537,7 +537,7 @@ public static partial class CrateRewardGenerator
             return false;
         }
 
-        return def.defName.ContainsAny("Steel", "WoodLog", "Blocks", "Cloth", "Leather", "Wool", "Stone", "Granite", "Sandstone", "Marble", "Slate", "Limestone")
+        return (def.defName.ContainsAny("Steel", "WoodLog", "Blocks", "Cloth", "Leather", "Wool", "Stone", "Granite", "Sandstone", "Marble", "Slate", "Limestone") && !def.defName.ContainsAny("Plasteel"))
             || HasAnyCategory(def, "StoneBlocks", "Textiles", "Leathers", "Wools", "PlantMatter");
     }
 

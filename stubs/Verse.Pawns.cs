@@ -66,7 +66,7 @@ namespace Verse
             {
                 DeSpawn();
             }
-            Corpse = (Corpse)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(def.race.Humanlike ? "UnnaturalCorpse" : "Corpse"));
+            Corpse = (Corpse)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("Corpse"));
             Corpse.innerPawn = this;
             if (map != null)
             {

@@ -369,4 +369,17 @@ namespace RimWorld
     {
         public static bool IsBurning(this Thing thing) => thing.Spawned && thing.Position.GetFirstThing<Fire>(thing.Map) != null;
     }
+
+    public static class AnomalyUtility
+    {
+        /// <summary>Moves a dead pawn out of its plain corpse into a new, unspawned unnatural corpse.</summary>
+        public static UnnaturalCorpse MakeUnnaturalCorpse(Pawn pawn)
+        {
+            UnnaturalCorpse corpse = (UnnaturalCorpse)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("UnnaturalCorpse"));
+            corpse.innerPawn = pawn;
+            pawn.Corpse?.Destroy();
+            pawn.Corpse = corpse;
+            return corpse;
+        }
+    }
 }

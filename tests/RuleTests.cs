@@ -130,6 +130,18 @@ namespace BlackMarketCrates.Tests
         }
 
         [Fact]
+        public void AnomalyStacksCountFullyAndTheCorpseComesUnnaturalAndUnspawned()
+        {
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            var pool = new List<ThingDef> { DefDatabase<ThingDef>.GetNamed("Bioferrite") };
+            var things = (List<Thing>)typeof(CrateRewardGenerator).GetMethod("GenerateAnomalyThingsByBudget", flags).Invoke(null, new object[] { pool, 1000, CrateTierUtility.Legendary, PackValueProfile.Good });
+            Assert.True(things.Sum(thing => thing.MarketValue * thing.stackCount) <= 1100f);
+            var corpse = Assert.IsType<UnnaturalCorpse>(typeof(CrateRewardGenerator).GetMethod("TryGenerateUnnaturalCorpse", flags).Invoke(null, new object[] { host.Map }));
+            Assert.False(corpse.Spawned);
+            Assert.Same(corpse, corpse.tracker.corpse);
+        }
+
+        [Fact]
         public void RewardChoiceFallsBackToEveryDefaultWhenNothingIsWeighted()
         {
             BlackMarketCratesMod.Settings.RewardWeights.ForEach(weight => weight.weight = 0f);
