@@ -449,13 +449,14 @@ public static class BlackMarketDialogUtility
     /// </summary>
     private static void OpenFenceTrade(Building_CommsConsole console)
     {
-        Pawn pawn = Find.Selector?.SingleSelectedThing as Pawn;
-        if (pawn == null || pawn.Map != console.Map || !console.Map.mapPawns.FreeColonistsSpawned.Contains(pawn) || pawn.Downed || !pawn.health.capacities.CapableOf(PawnCapacityDefOf.Talking))
+        List<Pawn> negotiators = console.Map.mapPawns.FreeColonistsSpawned.Where(delegate(Pawn candidate)
         {
-            pawn = console.Map.mapPawns.FreeColonistsSpawned.Where(delegate(Pawn candidate)
-            {
-                return candidate != null && !candidate.Downed && candidate.health.capacities.CapableOf(PawnCapacityDefOf.Talking);
-            }).RandomElementWithFallback();
+            return candidate != null && !candidate.Downed && candidate.health.capacities.CapableOf(PawnCapacityDefOf.Talking);
+        }).ToList();
+        Pawn pawn = Find.Selector?.SingleSelectedThing as Pawn;
+        if (pawn == null || pawn.Map != console.Map || !negotiators.Contains(pawn))
+        {
+            pawn = negotiators.RandomElementWithFallback();
         }
         if (pawn == null)
         {
