@@ -373,9 +373,9 @@ namespace BlackMarketCrates
             parms.target = pending.map;
             // Empty label or text keys fall back to the pirate-trace defaults; the text key
             // receives the faction name as its argument.
-            parms.customLetterLabel = ((string)(pending.letterLabelKey.NullOrEmpty() ? "BMC_PirateTraceRaidLabel" : pending.letterLabelKey).Translate());
-            parms.customLetterText = ((string)(pending.letterTextKey.NullOrEmpty() ? "BMC_PirateTraceRaidText" : pending.letterTextKey)
-                .Translate(pending.faction.Name));
+            parms.customLetterLabel = (pending.letterLabelKey.NullOrEmpty() ? "BMC_PirateTraceRaidLabel" : pending.letterLabelKey).Translate();
+            parms.customLetterText = (pending.letterTextKey.NullOrEmpty() ? "BMC_PirateTraceRaidText" : pending.letterTextKey)
+                .Translate(pending.faction.Name);
             parms.customLetterDef = LetterDefOf.ThreatBig;
 
             // The last argument allows the queued raid up to 240000 ticks (four in-game days) of

@@ -510,52 +510,52 @@ public static class BlackMarketDialogUtility
     /// </summary>
     private static string RandomDialogText()
     {
-        return ((string)"BMC_DialogText" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_DialogText" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomBuyCratesText()
     {
-        return ((string)"BMC_BuyCratesText" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_BuyCratesText" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomFenceText()
     {
-        return ((string)"BMC_FenceText" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_FenceText" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomBuyBackText()
     {
-        return ((string)"BMC_BuyBackText" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_BuyBackText" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomFenceBackText()
     {
-        return ((string)"BMC_FenceBackText" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_FenceBackText" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomNoDealText()
     {
-        return ((string)"BMC_NoDealText" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_NoDealText" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomPurchaseResponseText()
     {
-        return ((string)"BMC_PurchaseResponse" + Rand.RangeInclusive(1, 14)).Translate();
+        return ("BMC_PurchaseResponse" + Rand.RangeInclusive(1, 14)).Translate();
     }
 
     private static string RandomFivePurchaseResponseText()
     {
-        return ((string)"BMC_PurchaseResponseFive" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_PurchaseResponseFive" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomNotEnoughSilverText()
     {
-        return ((string)"BMC_NotEnoughSilverBroker" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_NotEnoughSilverBroker" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     private static string RandomTooPoorText()
     {
-        return ((string)"BMC_TooPoorBroker" + Rand.RangeInclusive(1, 10)).Translate();
+        return ("BMC_TooPoorBroker" + Rand.RangeInclusive(1, 10)).Translate();
     }
 
     /// <summary>
@@ -593,7 +593,7 @@ public static class BlackMarketDialogUtility
     /// </summary>
     private static int FiveCratePrice(CrateTier tier)
     {
-        return Mathf.RoundToInt((float)tier.Price * 5f * 14f / 15f / 50f) * 50;
+        return Mathf.RoundToInt(tier.Price * 5f * 14f / 15f / 50f) * 50;
     }
 
     /// <summary>

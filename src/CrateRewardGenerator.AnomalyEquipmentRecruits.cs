@@ -388,24 +388,24 @@ namespace BlackMarketCrates
             }
 
             string defName = def.defName ?? string.Empty;
-            if (ContainsAny(defName, new[] { "ShieldBelt" }))
+            if (ContainsAny(defName, "ShieldBelt"))
             {
                 return "shield";
             }
             if (def.IsWeapon)
             {
-                return ContainsAny(defName, new[]
-                {
-                    "Melee", "Knife", "Sword", "Gladius", "Spear", "Hammer", "Club", "Axe", "Zeushammer", "Monosword", "Persona"
-                }) ? "meleeWeapon" : "rangedWeapon";
+                return ContainsAny(defName,
+                    "Melee", "Knife", "Sword", "Gladius", "Spear", "Hammer", "Club", "Axe", "Zeushammer", "Monosword", "Persona")
+                    ? "meleeWeapon"
+                    : "rangedWeapon";
             }
             if (def.IsApparel)
             {
-                if (ContainsAny(defName, new[] { "Helmet", "Mask", "Hat", "Head" }))
+                if (ContainsAny(defName, "Helmet", "Mask", "Hat", "Head"))
                 {
                     return "headgear";
                 }
-                return ContainsAny(defName, new[] { "Armor", "Vest", "Recon", "Marine", "Cataphract", "Prestige", "Plate", "Flak" })
+                return ContainsAny(defName, "Armor", "Vest", "Recon", "Marine", "Cataphract", "Prestige", "Plate", "Flak")
                     ? "armor"
                     : "apparel";
             }

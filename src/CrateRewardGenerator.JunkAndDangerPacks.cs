@@ -46,7 +46,7 @@ namespace BlackMarketCrates
         {
             // Entries that Defs returns as null are dropped, so the pool holds only the waste defs
             // that resolved.
-            List<ThingDef> wastePool = ((IEnumerable<ThingDef>)Defs(new[] { "ChunkSlagSteel", "FecalSludge" }))
+            List<ThingDef> wastePool = Defs("ChunkSlagSteel", "FecalSludge")
                 .Where(def => def != null)
                 .ToList();
 
@@ -452,7 +452,7 @@ namespace BlackMarketCrates
                 || IsSpecialCharacterNamer(kind?.nameMakerFemale);
         }
 
-        private static bool IsSpecialCharacterNamer(Verse.RulePackDef namer)
+        private static bool IsSpecialCharacterNamer(RulePackDef namer)
         {
             if (namer == null || namer.defName == null) return false;
             return ContainsAny(namer.defName, "KoelimeNamer", "Unique", "Fixed");

@@ -90,7 +90,7 @@ public static partial class CrateRewardGenerator
     /// </summary>
     private static bool IsDyeMaterial(ThingDef def)
     {
-        string defName = def != null ? def.defName : null;
+        string defName = def?.defName;
         return defName.ContainsAny("Dye");
     }
 

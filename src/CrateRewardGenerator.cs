@@ -199,11 +199,11 @@ namespace BlackMarketCrates
         {
             float roll = Rand.Value;
             if (roll < 0.08f)
-                return Mathf.Max(80, Mathf.RoundToInt((float)tier.Price * Rand.Range(0.12f, 0.45f)));
+                return Mathf.Max(80, Mathf.RoundToInt(tier.Price * Rand.Range(0.12f, 0.45f)));
             if (roll > 0.92f)
-                return Mathf.Max(180, Mathf.RoundToInt((float)tier.Price * RareWindfallMultiplier(tier)));
+                return Mathf.Max(180, Mathf.RoundToInt(tier.Price * RareWindfallMultiplier(tier)));
 
-            return Mathf.Max(120, Mathf.RoundToInt((float)tier.Price * Rand.Range(0.7f, 1.35f)));
+            return Mathf.Max(120, Mathf.RoundToInt(tier.Price * Rand.Range(0.7f, 1.35f)));
         }
 
         /// <summary>
@@ -214,16 +214,16 @@ namespace BlackMarketCrates
         {
             float roll = Rand.Value;
             if (roll < 0.08f)
-                return Mathf.Max(120, Mathf.RoundToInt((float)tier.Price * Rand.Range(0.35f, 0.72f)));
+                return Mathf.Max(120, Mathf.RoundToInt(tier.Price * Rand.Range(0.35f, 0.72f)));
             // Rolls under 0.08 already returned, so this band covers 0.08 up to 0.24.
             if (roll < 0.24f)
-                return Mathf.Max(160, Mathf.RoundToInt((float)tier.Price * Rand.Range(0.72f, 1.08f)));
+                return Mathf.Max(160, Mathf.RoundToInt(tier.Price * Rand.Range(0.72f, 1.08f)));
             // The price+200 floor only bites for small prices: at price 200 the lowest multiplier,
             // 1.45, gives 290, so the result is 400.
             if (roll > 0.92f)
-                return Mathf.Max(tier.Price + 200, Mathf.RoundToInt((float)tier.Price * RareWindfallMultiplier(tier)));
+                return Mathf.Max(tier.Price + 200, Mathf.RoundToInt(tier.Price * RareWindfallMultiplier(tier)));
 
-            return Mathf.Max(180, Mathf.RoundToInt((float)tier.Price * Rand.Range(1.05f, 1.62f)));
+            return Mathf.Max(180, Mathf.RoundToInt(tier.Price * Rand.Range(1.05f, 1.62f)));
         }
 
         /// <summary>
