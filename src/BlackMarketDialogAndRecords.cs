@@ -234,11 +234,11 @@ public class StolenGoodRecord : IExposable
         {
             return new List<StolenGoodRecord>();
         }
-        return (from IGrouping<ThingDef, Thing> @group in things.Where((Thing thing) => thing?.def != null && thing.stackCount > 0).GroupBy((Thing thing) => thing.def)
+        return (from @group in things.Where(thing => thing?.def != null && thing.stackCount > 0).GroupBy(thing => thing.def)
                 select new StolenGoodRecord
                 {
                     def = @group.Key,
-                    count = @group.Sum((Thing thing) => Mathf.Max(1, thing.stackCount)),
+                    count = @group.Sum(thing => Mathf.Max(1, thing.stackCount)),
                     label = @group.First().LabelCapNoCount
                 }).ToList();
     }
@@ -254,7 +254,7 @@ public class StolenGoodRecord : IExposable
         {
             return "BMC_CrateContentsUnknown".Translate();
         }
-        return string.Join("\n", from StolenGoodRecord record in records.Where((StolenGoodRecord record) => record?.def != null && record.count > 0) select record.count > 1 ? $"{record.Label} x{record.count}" : record.Label);
+        return string.Join("\n", from record in records.Where(record => record?.def != null && record.count > 0) select record.count > 1 ? $"{record.Label} x{record.count}" : record.Label);
     }
 
     /// <summary>

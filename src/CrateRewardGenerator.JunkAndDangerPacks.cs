@@ -498,13 +498,13 @@ namespace BlackMarketCrates
         {
             float combatPower = Mathf.Max(1f, kind?.combatPower ?? 1f);
             float marketValue = Mathf.Max(1f, kind?.race?.BaseMarketValue ?? 1f);
-            float rarityishWeight = Mathf.Sqrt(combatPower) + Mathf.Sqrt(marketValue) * 0.15f;
-            rarityishWeight *= PawnKindMultiplierWeight(combatPower, packMultiplier);
+            float rewardWeight = Mathf.Sqrt(combatPower) + Mathf.Sqrt(marketValue) * 0.15f;
+            rewardWeight *= PawnKindMultiplierWeight(combatPower, packMultiplier);
 
             if (tier == CrateTierUtility.Cheap) return Mathf.Clamp(120f / Mathf.Max(10f, combatPower), 0.3f, 8f);
-            if (tier == CrateTierUtility.Standard) return Mathf.Clamp(rarityishWeight, 1f, 16f);
-            if (tier == CrateTierUtility.Premium) return Mathf.Clamp(rarityishWeight * 1.25f, 2f, 28f);
-            return Mathf.Clamp(rarityishWeight * 1.7f, 3f, 45f);
+            if (tier == CrateTierUtility.Standard) return Mathf.Clamp(rewardWeight, 1f, 16f);
+            if (tier == CrateTierUtility.Premium) return Mathf.Clamp(rewardWeight * 1.25f, 2f, 28f);
+            return Mathf.Clamp(rewardWeight * 1.7f, 3f, 45f);
         }
 
         private static float InsectKindWeight(PawnKindDef kind, CrateTier tier, float packMultiplier = 1f)
